@@ -51,7 +51,7 @@ namespace SIConfigFileUpdater
         {
             Console.WriteLine("[Client]");
             var programsPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            string sysIntegratorPath = Path.Combine(programsPath, "CymeFen\\SI 5\\");
+            string sysIntegratorPath = Path.Combine(programsPath, "CymeFen", "SI 5");
             var clientConfigFilePath = Path.Combine(sysIntegratorPath, "CymeFen.SystemIntegrator.Navigator.exe.config");
             if (!File.Exists(clientConfigFilePath))
             {
@@ -144,7 +144,7 @@ namespace SIConfigFileUpdater
         {
             Console.WriteLine("[Server]");
             var programsPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            string sysIntegratorPath = Path.Combine(programsPath, "CymeFen\\SI 5\\Server\\");
+            string sysIntegratorPath = Path.Combine(programsPath, "CymeFen", "SI 5", "Server");
             var serverConfigFilePath = Path.Combine(sysIntegratorPath, "CymeFen.Services.exe.config");
             if (!File.Exists(serverConfigFilePath))
             {

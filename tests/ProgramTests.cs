@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 
 namespace SIConfigFileUpdater.Tests
@@ -21,6 +23,66 @@ namespace SIConfigFileUpdater.Tests
         public void Dispose()
         {
             Directory.Delete(workDir, true);
+        }
+
+        private const string clientConfig =
+@"<configuration>
+  <system.serviceModel>
+    <behaviors>
+      <endpointBehaviors>
+        <behavior name=""OldBehavior""><dataContractSerializer maxItemsInObjectGraph=""65536"" /></behavior>
+      </endpointBehaviors>
+    </behaviors>
+    <bindings>
+      <netTcpBinding>
+        <binding name=""FileManagerService"" maxReceivedMessageSize=""65536"" sendTimeout=""00:01:00"" receiveTimeout=""00:10:00"" />
+        <binding name=""OtherService"" maxReceivedMessageSize=""65536"" sendTimeout=""00:01:00"" receiveTimeout=""00:10:00"" />
+      </netTcpBinding>
+    </bindings>
+    <client>
+      <endpoint address=""net.tcp://localhost:8000/files"" binding=""netTcpBinding"" bindingConfiguration=""FileManagerService"" contract=""IFileManager"" behaviorConfiguration=""OldBehavior"" />
+      <endpoint address=""net.tcp://localhost:8000/other"" binding=""netTcpBinding"" bindingConfiguration=""OtherService"" contract=""IOther"" />
+    </client>
+  </system.serviceModel>
+</configuration>";
+
+        private const string serverConfig =
+@"<configuration>
+  <system.serviceModel>
+    <behaviors>
+      <serviceBehaviors>
+        <behavior name=""First""><serviceMetadata /><dataContractSerializer maxItemsInObjectGraph=""65536"" /></behavior>
+        <behavior name=""Second""><serviceMetadata /></behavior>
+      </serviceBehaviors>
+    </behaviors>
+    <bindings>
+      <netTcpBinding>
+        <binding name=""StreamedTcpBinding"" transferMode=""Streamed"" maxReceivedMessageSize=""65536"" sendTimeout=""00:01:00"" />
+      </netTcpBinding>
+    </bindings>
+  </system.serviceModel>
+  <system.transactions>
+    <defaultSettings timeout=""00:01:00"" />
+  </system.transactions>
+</configuration>";
+
+        private string writeConfig(string folder, string fileName, string content)
+        {
+            var dir = Path.Combine(workDir, "CymeFen", "SI 5", folder);
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, fileName);
+            File.WriteAllText(path, content);
+            return path;
+        }
+
+        private string writeClientConfig(string content)
+        {
+            return writeConfig(string.Empty, "CymeFen.SystemIntegrator.Navigator.exe.config", content);
+        }
+
+        private string writeServerConfig()
+        {
+            return writeConfig("Server", "CymeFen.Services.exe.config", serverConfig);
         }
 
         private string run()
@@ -56,6 +118,81 @@ namespace SIConfigFileUpdater.Tests
             var log = File.ReadAllText(Path.Combine(workDir, "SIConfigFileUpdater.log"));
             Assert.Contains("client config file does not exist.", log);
             Assert.Contains("server config file does not exist.", log);
+        }
+
+        [Fact]
+        public void ClientUpdatePointsEveryEndpointAtDefaultClientBehavior()
+        {
+            var path = writeClientConfig(clientConfig);
+
+            var output = run();
+
+            Assert.Contains("Finished updating CymeFen SI 5.5 client config file.", output);
+            Assert.Equal(clientConfig, File.ReadAllText(path + ".backup"));
+            var serviceModel = XDocument.Load(path).Root.Element("system.serviceModel");
+            var behavior = serviceModel.Elements("behaviors").Single().Element("endpointBehaviors").Elements("behavior").Single();
+            Assert.Equal("DefaultClientBehavior", (string)behavior.Attribute("name"));
+            Assert.Equal("2147483647", (string)behavior.Element("dataContractSerializer").Attribute("maxItemsInObjectGraph"));
+            Assert.All(serviceModel.Descendants("endpoint"), e => Assert.Equal("DefaultClientBehavior", (string)e.Attribute("behaviorConfiguration")));
+            var bindings = serviceModel.Descendants("binding").ToList();
+            Assert.Equal("630000000", (string)bindings[0].Attribute("maxReceivedMessageSize"));
+            Assert.Equal("00:15:00", (string)bindings[0].Attribute("sendTimeout"));
+            Assert.Equal("00:15:00", (string)bindings[0].Attribute("receiveTimeout"));
+            Assert.True(XNode.DeepEquals(XElement.Parse(clientConfig).Descendants("binding").ElementAt(1), bindings[1]));
+        }
+
+        [Fact]
+        public void ServerUpdateRaisesFirstBehaviorBindingAndTransactionLimits()
+        {
+            var path = writeServerConfig();
+
+            var output = run();
+
+            Assert.Contains("Finished updating CymeFen SI 5.5 server config file.", output);
+            Assert.Equal(serverConfig, File.ReadAllText(path + ".backup"));
+            var doc = XDocument.Load(path);
+            var behaviors = doc.Descendants("serviceBehaviors").Single().Elements("behavior").ToList();
+            Assert.Equal("2147483647", (string)behaviors[0].Elements("dataContractSerializer").Single().Attribute("maxItemsInObjectGraph"));
+            Assert.Empty(behaviors[1].Elements("dataContractSerializer"));
+            var binding = doc.Descendants("binding").Single();
+            Assert.Equal("630000000", (string)binding.Attribute("maxReceivedMessageSize"));
+            Assert.Equal("00:15:00", (string)binding.Attribute("sendTimeout"));
+            Assert.Equal("00:15:00", (string)doc.Descendants("defaultSettings").Single().Attribute("timeout"));
+        }
+
+        [Fact]
+        public void ClientErrorsLeaveClientFileUnchanged()
+        {
+            // No FileManagerService binding: the client step reports an error, the server step still saves.
+            var clientPath = writeClientConfig(clientConfig.Replace("FileManagerService", "Renamed"));
+            var serverPath = writeServerConfig();
+
+            var output = run();
+
+            Assert.Contains("Error in updating CymeFen SI 5.5 client config file:", output);
+            Assert.Equal(clientConfig.Replace("FileManagerService", "Renamed"), File.ReadAllText(clientPath));
+            Assert.Contains("Finished updating CymeFen SI 5.5 server config file.", output);
+            Assert.NotEqual(serverConfig, File.ReadAllText(serverPath));
+
+            // A running Navigator stops the client step before anything is written.
+            writeClientConfig(clientConfig);
+            var navigator = Path.Combine(workDir, "CymeFen.SystemIntegrator.Navigator");
+            File.Copy("/bin/sleep", navigator);
+            using (var process = Process.Start(new ProcessStartInfo(navigator, "60") { UseShellExecute = false }))
+            {
+                try
+                {
+                    output = run();
+                }
+                finally
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                }
+            }
+
+            Assert.Contains("Please close the SI Navigator. Cannot proceed client config update.", output);
+            Assert.Equal(clientConfig, File.ReadAllText(clientPath));
         }
     }
 }
