@@ -194,5 +194,26 @@ namespace SIConfigFileUpdater.Tests
             Assert.Contains("Please close the SI Navigator. Cannot proceed client config update.", output);
             Assert.Equal(clientConfig, File.ReadAllText(clientPath));
         }
+
+        [Fact]
+        public void ServerUpdateRestartsTheService()
+        {
+            var path = writeServerConfig();
+
+            // No status file: the service is not installed, the restart fails and the config stays saved.
+            var output = run();
+
+            Assert.Contains("Attempt to restart the CymeFen System Integrator Services failed with exception:", output);
+            Assert.Contains("Please try to restart the CymeFen System Integrator Services manually", output);
+            Assert.NotEqual(serverConfig, File.ReadAllText(path));
+
+            var statusFile = Path.Combine(workDir, "CymeFen.Services.exe.service");
+            File.WriteAllText(statusFile, "Running");
+
+            output = run();
+
+            Assert.Contains("Restarted CymeFen System Integrator Services.", output);
+            Assert.Equal("Running", File.ReadAllText(statusFile));
+        }
     }
 }
