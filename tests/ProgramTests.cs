@@ -158,6 +158,9 @@ namespace SIConfigFileUpdater.Tests
             Assert.Equal("630000000", (string)binding.Attribute("maxReceivedMessageSize"));
             Assert.Equal("00:15:00", (string)binding.Attribute("sendTimeout"));
             Assert.Equal("00:15:00", (string)doc.Descendants("defaultSettings").Single().Attribute("timeout"));
+            // No service status file: the service is not installed, so the restart fails after the save.
+            Assert.Contains("Attempt to restart the CymeFen System Integrator Services failed with exception:", output);
+            Assert.Contains("Please try to restart the CymeFen System Integrator Services manually", output);
         }
 
         [Fact]
@@ -198,19 +201,11 @@ namespace SIConfigFileUpdater.Tests
         [Fact]
         public void ServerUpdateRestartsTheService()
         {
-            var path = writeServerConfig();
-
-            // No status file: the service is not installed, the restart fails and the config stays saved.
-            var output = run();
-
-            Assert.Contains("Attempt to restart the CymeFen System Integrator Services failed with exception:", output);
-            Assert.Contains("Please try to restart the CymeFen System Integrator Services manually", output);
-            Assert.NotEqual(serverConfig, File.ReadAllText(path));
-
+            writeServerConfig();
             var statusFile = Path.Combine(workDir, "CymeFen.Services.exe.service");
             File.WriteAllText(statusFile, "Running");
 
-            output = run();
+            var output = run();
 
             Assert.Contains("Restarted CymeFen System Integrator Services.", output);
             Assert.Equal("Running", File.ReadAllText(statusFile));
