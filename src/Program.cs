@@ -118,15 +118,15 @@ namespace SIConfigFileUpdater
                     endpoint.Add(behaviorConfigurationAttr);
                 }
 
-                // Every binding must carry a name attribute or the lambda throws; if no
-                // FileManagerService binding or one of the three attributes is absent, the catch
-                // reports the error and the file on disk stays as it was, since Save has not run.
-                var fileManagerServiceEndpoint = serviceModel.Descendants("binding").Where(x => x.Attribute("name").Value == "FileManagerService").FirstOrDefault();
+                // Unnamed bindings are passed over and absent attributes are added; if there is no
+                // FileManagerService binding, the catch reports the error and the file on disk stays
+                // as it was, since Save has not run.
+                var fileManagerServiceEndpoint = serviceModel.Descendants("binding").Where(x => (string)x.Attribute("name") == "FileManagerService").FirstOrDefault();
                 // 630000000 bytes is roughly 600 MB, the largest message the client will accept on
                 // this binding.
-                fileManagerServiceEndpoint.Attribute("maxReceivedMessageSize").SetValue(630000000);
-                fileManagerServiceEndpoint.Attribute("sendTimeout").SetValue("00:15:00");
-                fileManagerServiceEndpoint.Attribute("receiveTimeout").SetValue("00:15:00");
+                fileManagerServiceEndpoint.SetAttributeValue("maxReceivedMessageSize", 630000000);
+                fileManagerServiceEndpoint.SetAttributeValue("sendTimeout", "00:15:00");
+                fileManagerServiceEndpoint.SetAttributeValue("receiveTimeout", "00:15:00");
 
                 doc.Save(clientConfigFilePath);
 
@@ -178,13 +178,12 @@ namespace SIConfigFileUpdater
                 behavior.Add(dataContractSerializer);
 
                 serviceModel = doc.Descendants("system.serviceModel").FirstOrDefault();
-                // Matched by the binding's name attribute; a binding without a name attribute
-                // throws NullReferenceException, and a missing StreamedTcpBinding or missing
-                // maxReceivedMessageSize/sendTimeout attribute throws too, leaving the config
-                // unsaved after the backup was taken.
-                var streamedTcpBindingEndpoint = serviceModel.Descendants("binding").Where(x => x.Attribute("name").Value == "StreamedTcpBinding").FirstOrDefault();
-                streamedTcpBindingEndpoint.Attribute("maxReceivedMessageSize").SetValue(630000000);
-                streamedTcpBindingEndpoint.Attribute("sendTimeout").SetValue("00:15:00");
+                // Matched by the binding's name attribute, passing over unnamed bindings; absent
+                // attributes are added. A missing StreamedTcpBinding throws NullReferenceException,
+                // leaving the config unsaved after the backup was taken.
+                var streamedTcpBindingEndpoint = serviceModel.Descendants("binding").Where(x => (string)x.Attribute("name") == "StreamedTcpBinding").FirstOrDefault();
+                streamedTcpBindingEndpoint.SetAttributeValue("maxReceivedMessageSize", 630000000);
+                streamedTcpBindingEndpoint.SetAttributeValue("sendTimeout", "00:15:00");
 
                 var systemTransactionsEl = doc.Descendants("system.transactions").FirstOrDefault();
                 // Only the first defaultSettings timeout attribute is changed; if

@@ -35,13 +35,13 @@ namespace SIConfigFileUpdater.Tests
     </behaviors>
     <bindings>
       <netTcpBinding>
-        <binding name=""FileManagerService"" maxReceivedMessageSize=""65536"" sendTimeout=""00:01:00"" receiveTimeout=""00:10:00"" />
-        <binding name=""OtherService"" maxReceivedMessageSize=""65536"" sendTimeout=""00:01:00"" receiveTimeout=""00:10:00"" />
+        <binding maxReceivedMessageSize=""65536"" sendTimeout=""00:01:00"" receiveTimeout=""00:10:00"" />
+        <binding name=""FileManagerService"" maxReceivedMessageSize=""65536"" sendTimeout=""00:01:00"" />
       </netTcpBinding>
     </bindings>
     <client>
       <endpoint address=""net.tcp://localhost:8000/files"" binding=""netTcpBinding"" bindingConfiguration=""FileManagerService"" contract=""IFileManager"" behaviorConfiguration=""OldBehavior"" />
-      <endpoint address=""net.tcp://localhost:8000/other"" binding=""netTcpBinding"" bindingConfiguration=""OtherService"" contract=""IOther"" />
+      <endpoint address=""net.tcp://localhost:8000/other"" binding=""netTcpBinding"" contract=""IOther"" />
     </client>
   </system.serviceModel>
 </configuration>";
@@ -57,7 +57,8 @@ namespace SIConfigFileUpdater.Tests
     </behaviors>
     <bindings>
       <netTcpBinding>
-        <binding name=""StreamedTcpBinding"" transferMode=""Streamed"" maxReceivedMessageSize=""65536"" sendTimeout=""00:01:00"" />
+        <binding />
+        <binding name=""StreamedTcpBinding"" transferMode=""Streamed"" maxReceivedMessageSize=""65536"" />
       </netTcpBinding>
     </bindings>
   </system.serviceModel>
@@ -135,10 +136,10 @@ namespace SIConfigFileUpdater.Tests
             Assert.Equal("2147483647", (string)behavior.Element("dataContractSerializer").Attribute("maxItemsInObjectGraph"));
             Assert.All(serviceModel.Descendants("endpoint"), e => Assert.Equal("DefaultClientBehavior", (string)e.Attribute("behaviorConfiguration")));
             var bindings = serviceModel.Descendants("binding").ToList();
-            Assert.Equal("630000000", (string)bindings[0].Attribute("maxReceivedMessageSize"));
-            Assert.Equal("00:15:00", (string)bindings[0].Attribute("sendTimeout"));
-            Assert.Equal("00:15:00", (string)bindings[0].Attribute("receiveTimeout"));
-            Assert.True(XNode.DeepEquals(XElement.Parse(clientConfig).Descendants("binding").ElementAt(1), bindings[1]));
+            Assert.Equal("630000000", (string)bindings[1].Attribute("maxReceivedMessageSize"));
+            Assert.Equal("00:15:00", (string)bindings[1].Attribute("sendTimeout"));
+            Assert.Equal("00:15:00", (string)bindings[1].Attribute("receiveTimeout"));
+            Assert.True(XNode.DeepEquals(XElement.Parse(clientConfig).Descendants("binding").First(), bindings[0]));
         }
 
         [Fact]
@@ -154,7 +155,7 @@ namespace SIConfigFileUpdater.Tests
             var behaviors = doc.Descendants("serviceBehaviors").Single().Elements("behavior").ToList();
             Assert.Equal("2147483647", (string)behaviors[0].Elements("dataContractSerializer").Single().Attribute("maxItemsInObjectGraph"));
             Assert.Empty(behaviors[1].Elements("dataContractSerializer"));
-            var binding = doc.Descendants("binding").Single();
+            var binding = doc.Descendants("binding").Last();
             Assert.Equal("630000000", (string)binding.Attribute("maxReceivedMessageSize"));
             Assert.Equal("00:15:00", (string)binding.Attribute("sendTimeout"));
             Assert.Equal("00:15:00", (string)doc.Descendants("defaultSettings").Single().Attribute("timeout"));
