@@ -121,12 +121,12 @@ namespace SIConfigFileUpdater
                 // Unnamed bindings are passed over and absent attributes are added; if there is no
                 // FileManagerService binding, the catch reports the error and the file on disk stays
                 // as it was, since Save has not run.
-                var fileManagerServiceEndpoint = serviceModel.Descendants("binding").Where(x => (string)x.Attribute("name") == "FileManagerService").FirstOrDefault();
+                var fileManagerServiceBinding = serviceModel.Descendants("binding").Where(x => (string)x.Attribute("name") == "FileManagerService").FirstOrDefault();
                 // 630000000 bytes is roughly 600 MB, the largest message the client will accept on
                 // this binding.
-                fileManagerServiceEndpoint.SetAttributeValue("maxReceivedMessageSize", 630000000);
-                fileManagerServiceEndpoint.SetAttributeValue("sendTimeout", "00:15:00");
-                fileManagerServiceEndpoint.SetAttributeValue("receiveTimeout", "00:15:00");
+                fileManagerServiceBinding.SetAttributeValue("maxReceivedMessageSize", 630000000);
+                fileManagerServiceBinding.SetAttributeValue("sendTimeout", "00:15:00");
+                fileManagerServiceBinding.SetAttributeValue("receiveTimeout", "00:15:00");
 
                 doc.Save(clientConfigFilePath);
 
@@ -181,9 +181,9 @@ namespace SIConfigFileUpdater
                 // Matched by the binding's name attribute, passing over unnamed bindings; absent
                 // attributes are added. A missing StreamedTcpBinding throws NullReferenceException,
                 // leaving the config unsaved after the backup was taken.
-                var streamedTcpBindingEndpoint = serviceModel.Descendants("binding").Where(x => (string)x.Attribute("name") == "StreamedTcpBinding").FirstOrDefault();
-                streamedTcpBindingEndpoint.SetAttributeValue("maxReceivedMessageSize", 630000000);
-                streamedTcpBindingEndpoint.SetAttributeValue("sendTimeout", "00:15:00");
+                var streamedTcpBinding = serviceModel.Descendants("binding").Where(x => (string)x.Attribute("name") == "StreamedTcpBinding").FirstOrDefault();
+                streamedTcpBinding.SetAttributeValue("maxReceivedMessageSize", 630000000);
+                streamedTcpBinding.SetAttributeValue("sendTimeout", "00:15:00");
 
                 var systemTransactionsEl = doc.Descendants("system.transactions").FirstOrDefault();
                 // Only the first defaultSettings timeout attribute is changed; if
