@@ -65,8 +65,8 @@ namespace SIConfigFileUpdater
                 // The client reads its config at start-up, so a running Navigator would not pick
                 // up the changes; the check is by process name and only for the current machine's
                 // processes.
-                var processes = System.Diagnostics.Process.GetProcessesByName("CymeFen.SystemIntegrator.Navigator").FirstOrDefault();
-                if (processes != null)
+                var process = System.Diagnostics.Process.GetProcessesByName("CymeFen.SystemIntegrator.Navigator").FirstOrDefault();
+                if (process != null)
                 {
                     Console.WriteLine("Please close the SI Navigator. Cannot proceed client config update.");
                     return;
