@@ -164,11 +164,11 @@ namespace SIConfigFileUpdater
                 System.Diagnostics.Trace.TraceInformation("Starting to update CymeFen SI 5.5 server config file...");
                 Console.WriteLine("Starting to update CymeFen SI 5.5 server config file...");
                 var doc = XDocument.Load(serverConfigFilePath);
-                var serviceModel = doc.Descendants("serviceBehaviors").FirstOrDefault();
+                var serviceBehaviors = doc.Descendants("serviceBehaviors").FirstOrDefault();
 
                 // Only the first behavior under the first serviceBehaviors element gets the raised
                 // serializer limit; other service behaviors keep their settings.
-                var behavior = serviceModel.Descendants("behavior").FirstOrDefault();
+                var behavior = serviceBehaviors.Descendants("behavior").FirstOrDefault();
                 var dataContractSerializer = behavior.Descendants("dataContractSerializer").FirstOrDefault();
                 if (dataContractSerializer != null)
                     dataContractSerializer.Remove();
@@ -177,7 +177,7 @@ namespace SIConfigFileUpdater
                 dataContractSerializer.Add(new XAttribute("maxItemsInObjectGraph", int.MaxValue));
                 behavior.Add(dataContractSerializer);
 
-                serviceModel = doc.Descendants("system.serviceModel").FirstOrDefault();
+                var serviceModel = doc.Descendants("system.serviceModel").FirstOrDefault();
                 // Matched by the binding's name attribute, passing over unnamed bindings; absent
                 // attributes are added. A missing StreamedTcpBinding throws NullReferenceException,
                 // leaving the config unsaved after the backup was taken.
